@@ -42,7 +42,7 @@ public sealed class GameObject : Object
         return component;
     }
     public T GetComponent<T>() where T : Component { return Components().OfType<T>().FirstOrDefault(); }
-    internal Component[] Components() { return Component.live.Where(component => component.gameObject == this).ToArray(); }
+    internal Component[] Components() { return Component.live.Where(component => ReferenceEquals(component.gameObject, this)).ToArray(); }
     internal override void OnDestroyed() { foreach (Component component in Components()) Destroy(component); }
 }
 
